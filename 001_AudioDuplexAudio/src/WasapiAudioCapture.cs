@@ -431,7 +431,7 @@ public sealed class WasapiAudioCapture : IAudioCapture
     {
         lock (_lock)
         {
-            // Priority order is Disposed, then Recovering, then Stopped. A recovery error makes
+            // Priority order is Disposed, then Recovering, then Idle. A recovery error makes
             // the endpoint report Failed until a later recovery succeeds and clears it.
             AudioEndpointHealth health =
                 _disposed
@@ -439,10 +439,10 @@ public sealed class WasapiAudioCapture : IAudioCapture
                     : Volatile.Read(ref _recoveryRequested) != 0
                         ? AudioEndpointHealth.Recovering
                         : !_shouldBeRunning
-                            ? AudioEndpointHealth.Stopped
+                            ? AudioEndpointHealth.Idle
                             : _capture == null || _lastRecoveryError != null
                                 ? AudioEndpointHealth.Failed
-                                : AudioEndpointHealth.Running;
+                                : AudioEndpointHealth.Healthy;
 
             long lastCallbackTimestamp = Interlocked.Read(ref _lastCallbackTimestamp);
             TimeSpan? silence = lastCallbackTimestamp == 0
@@ -450,18 +450,18 @@ public sealed class WasapiAudioCapture : IAudioCapture
                 : System.Diagnostics.Stopwatch.GetElapsedTime(lastCallbackTimestamp);
 
             return new AudioEndpointStatus(
-                EndpointKind: "Capture",
+                Name: "Capture",
                 Health: health,
                 RecoveryAttempts: Interlocked.Read(ref _recoveryAttempts),
                 RecoverySuccesses: Interlocked.Read(ref _recoverySuccesses),
                 RecoveryFailures: Interlocked.Read(ref _recoveryFailures),
                 LastRecoveryUtc: _lastRecoveryUtc,
-                LastRecoveryError: _lastRecoveryError,
+                LastError: _lastRecoveryError,
                 NativeSampleRate: _nativeSampleRate,
                 TargetSampleRate: _targetSampleRate,
                 Channels: _channels,
-                ResamplerActive: _nativeSampleRate != 0 && _nativeSampleRate != _targetSampleRate,
-                TimeSinceLastDataSignal: silence,
+                Resampling: _nativeSampleRate != 0 && _nativeSampleRate != _targetSampleRate,
+                TimeSinceActivity: silence,
                 RmsDbfs: BitConverter.Int64BitsToDouble(Interlocked.Read(ref _rmsDbfsBits)),
                 PeakDbfs: BitConverter.Int64BitsToDouble(Interlocked.Read(ref _peakDbfsBits)));
         }

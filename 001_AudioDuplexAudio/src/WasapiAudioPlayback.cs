@@ -293,18 +293,18 @@ public sealed class WasapiAudioPlayback : IAudioPlayback
         lock (_lock)
         {
             // The checks are ordered so that disposal beats an active recovery, and a recorded
-            // recovery error shows Degraded even when output exists.
+            // recovery error shows Failed even when output exists.
             var health = _disposed ? AudioEndpointHealth.Disposed :
                 Volatile.Read(ref _recoveryRequested) != 0 ? AudioEndpointHealth.Recovering :
-                _output is null || _lastRecoveryError is not null ? AudioEndpointHealth.Degraded :
-                _output.PlaybackState == PlaybackState.Playing ? AudioEndpointHealth.Running :
-                AudioEndpointHealth.Stopped;
+                _output is null || _lastRecoveryError is not null ? AudioEndpointHealth.Failed :
+                _output.PlaybackState == PlaybackState.Playing ? AudioEndpointHealth.Healthy :
+                AudioEndpointHealth.Idle;
             var progressTimestamp = Interlocked.Read(ref _lastProgressTimestamp);
             // A zero timestamp means no progress has ever been recorded, which is reported as no
             // age instead of the time since the timer began.
             var lastProgressAge = progressTimestamp == 0 ? (TimeSpan?)null : Stopwatch.GetElapsedTime(progressTimestamp);
             return new AudioEndpointStatus(
-                Endpoint: "Playback",
+                Name: "Playback",
                 Health: health,
                 RecoveryAttempts: Interlocked.Read(ref _recoveryAttempts),
                 RecoverySuccesses: Interlocked.Read(ref _recoverySuccesses),
@@ -312,10 +312,10 @@ public sealed class WasapiAudioPlayback : IAudioPlayback
                 LastRecoveryUtc: _lastRecoveryUtc,
                 LastError: _lastRecoveryError,
                 NativeSampleRate: _nativeSampleRate,
-                CaptureSampleRate: _sampleRate,
+                TargetSampleRate: _sampleRate,
                 Channels: _deviceChannels,
-                SampleRateMismatch: _nativeSampleRate != 0 && _nativeSampleRate != _sampleRate,
-                LastDataAge: lastProgressAge,
+                Resampling: _nativeSampleRate != 0 && _nativeSampleRate != _sampleRate,
+                TimeSinceActivity: lastProgressAge,
                 RmsDbfs: BitConverter.Int64BitsToDouble(Interlocked.Read(ref _rmsDbfsBits)),
                 PeakDbfs: BitConverter.Int64BitsToDouble(Interlocked.Read(ref _peakDbfsBits)));
         }

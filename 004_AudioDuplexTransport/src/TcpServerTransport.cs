@@ -41,7 +41,6 @@ public sealed class TcpServerTransport : TcpAudioTransportBase
                 // ReuseAddress lets the port be bound again right after a stop, while old
                 // connections may still be in TIME_WAIT.
                 _listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-                _listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontLinger, true);
                 _listener.Server.LingerState = new LingerOption(false, 0);
 
                 // Some platforms reject changing ExclusiveAddressUse, so a failure here is ignored
@@ -111,7 +110,6 @@ public sealed class TcpServerTransport : TcpAudioTransportBase
                     client.ReceiveBufferSize = 65536;
                     client.SendBufferSize = 65536;
                     
-                    client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontLinger, true);
                     client.LingerState = new LingerOption(false, 0);
                     
                     OnClientAccepted(client, ct);
