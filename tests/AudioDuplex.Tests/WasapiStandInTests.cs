@@ -93,7 +93,7 @@ public class WasapiStandInTests
     }
 
     [Fact]
-    public void PlaybackRecoversWhenItsSpeakerComesBack()
+    public async Task PlaybackRecoversWhenItsSpeakerComesBack()
     {
         using var devices = new DeviceFolder();
         string speaker = devices.Speaker("speakers");
@@ -114,7 +114,7 @@ public class WasapiStandInTests
         devices.Speaker("speakers");
         WaitFor(() => playback.GetStatus() is { Health: AudioEndpointHealth.Healthy, RecoverySuccesses: >= 1, LastError: null });
         feeding.Cancel();
-        feeder.Wait();
+        await feeder;
     }
 
     [Fact]
