@@ -9,11 +9,9 @@ public static class LengthPrefixedFramer
 {
     private const int PrefixSize = 4;
 
-    /// <summary>
-    /// Largest message length accepted: a whole frame must fit in the receiver's 1 MiB
-    /// accumulation buffer, prefix included.
-    /// </summary>
-    public const int MaxMessageLength = 1024 * 1024 - PrefixSize;
+    // Largest message length accepted: a whole frame must fit in the receiver's 1 MiB accumulation
+    // buffer, prefix included.
+    private const int MaxMessageLength = 1024 * 1024 - PrefixSize;
 
     /// <summary>
     /// Outcome of reading a frame from a buffer.
@@ -23,7 +21,7 @@ public static class LengthPrefixedFramer
         /// <summary>The prefix or the body has not all arrived yet.</summary>
         Incomplete,
 
-        /// <summary>The prefix announces a length of zero or one above MaxMessageLength.</summary>
+        /// <summary>The prefix announces a length of zero, or more than 1 MiB less the prefix.</summary>
         InvalidLength,
 
         /// <summary>A whole frame was read.</summary>

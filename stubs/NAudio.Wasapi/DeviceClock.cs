@@ -34,7 +34,7 @@ internal static class DeviceClock
                 }
 
                 // Frames are counted from the start, so periods that do not hold a whole number of
-                // frames (20 ms at 44.1 kHz is 882, at 22.05 kHz 441) add up without drift.
+                // frames (20 ms at 11025 Hz is 220.5) add up without drift.
                 long framesDue = tick * periodMs * sampleRate / 1000;
                 try
                 {

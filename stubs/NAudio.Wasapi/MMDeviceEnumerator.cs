@@ -41,10 +41,8 @@ public enum AudioClientShareMode
 /// </summary>
 public sealed class MMDeviceEnumerator : IDisposable
 {
-    /// <summary>
-    /// Environment variable naming the folder that holds the capture/ and render/ folders.
-    /// </summary>
-    public const string DevicesVariable = "AUDIODUPLEX_DEVICES";
+    // Environment variable naming the folder that holds the capture/ and render/ folders.
+    private const string DevicesVariable = "AUDIODUPLEX_DEVICES";
 
     /// <summary>
     /// Lists the devices of one direction, ordered by ID.

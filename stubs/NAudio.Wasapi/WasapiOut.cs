@@ -39,7 +39,6 @@ public sealed class WasapiOut : IDisposable
     {
         lock (_gate)
         {
-            _writer?.Dispose();
             _provider = waveProvider;
             _writer = new WaveFileWriter(_path + ".wav", waveProvider.WaveFormat);
         }
