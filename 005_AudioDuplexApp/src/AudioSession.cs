@@ -119,16 +119,19 @@ public sealed class AudioSession : IAudioSession
             }
             _jitterBuffer.Enqueue(pcm);
         }
-        else if (streamId == AudioStreamId.Control && payload.Length == 9 && payload[0] == LatencyPing)
+        else if (streamId == AudioStreamId.Control && payload.Length == 9)
         {
-            var pong = (byte[])payload.Clone();
-            pong[0] = LatencyPong;
-            Send(AudioStreamId.Control, pong);
-        }
-        else if (streamId == AudioStreamId.Control && payload.Length == 9 && payload[0] == LatencyPong)
-        {
-            long sent = BinaryPrimitives.ReadInt64LittleEndian(payload.AsSpan(1));
-            _transport.GetMetrics()?.RecordLatency((long)Stopwatch.GetElapsedTime(sent).TotalMilliseconds);
+            if (payload[0] == LatencyPing)
+            {
+                var pong = (byte[])payload.Clone();
+                pong[0] = LatencyPong;
+                Send(AudioStreamId.Control, pong);
+            }
+            else if (payload[0] == LatencyPong)
+            {
+                long sent = BinaryPrimitives.ReadInt64LittleEndian(payload.AsSpan(1));
+                _transport.GetMetrics()?.RecordLatency((long)Stopwatch.GetElapsedTime(sent).TotalMilliseconds);
+            }
         }
     }
 

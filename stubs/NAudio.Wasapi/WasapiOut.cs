@@ -27,7 +27,7 @@ public sealed class WasapiOut : IDisposable
     }
 
     /// <summary>Playing while the output runs, else Stopped.</summary>
-    public PlaybackState PlaybackState { get; private set; } = PlaybackState.Stopped;
+    public PlaybackState PlaybackState => _run != null ? PlaybackState.Playing : PlaybackState.Stopped;
 
     /// <summary>Raised when playback stops, with an exception when the device was lost.</summary>
     public event EventHandler<StoppedEventArgs>? PlaybackStopped;
@@ -59,16 +59,12 @@ public sealed class WasapiOut : IDisposable
 
             var run = new CancellationTokenSource();
             _run = run;
-            PlaybackState = PlaybackState.Playing;
             DeviceClock.Start(run.Token, _path, _latencyMilliseconds, _provider.WaveFormat.SampleRate, Render, error =>
             {
                 lock (_gate)
                 {
                     if (_run == run)
-                    {
                         _run = null;
-                        PlaybackState = PlaybackState.Stopped;
-                    }
                 }
                 PlaybackStopped?.Invoke(this, new StoppedEventArgs(error));
             });
@@ -84,7 +80,6 @@ public sealed class WasapiOut : IDisposable
         {
             _run?.Cancel();
             _run = null;
-            PlaybackState = PlaybackState.Stopped;
         }
     }
 
