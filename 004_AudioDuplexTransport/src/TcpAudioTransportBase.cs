@@ -205,6 +205,9 @@ public abstract class TcpAudioTransportBase : IAudioTransport
 
         // Entering Connecting is what increments ConnectionAttempts, once per StartAsync call.
         State = ConnectionState.Connecting;
+        // A start after a peer's disconnect or a null connect result has had no StopAsync to
+        // dispose the previous source.
+        _cts?.Dispose();
         _cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
 
         try
@@ -513,6 +516,10 @@ public abstract class TcpAudioTransportBase : IAudioTransport
         lock (_stateLock)
         {
             _accumCount = 0;  // Safe now — receive loop for old client is stopped
+            // A peer's disconnect leaves the previous client and stream in place; they are
+            // released before the new ones take over.
+            try { _stream?.Dispose(); } catch { }
+            try { _client?.Dispose(); } catch { }
             _client = client;
             _stream = client.GetStream();
             // The setter locks _stateLock again, which Monitor allows on the same thread, so

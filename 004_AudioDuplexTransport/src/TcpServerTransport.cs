@@ -36,6 +36,9 @@ public sealed class TcpServerTransport : TcpAudioTransportBase
         {
             try
             {
+                // StopAsync leaves these set, so a new start clears them for the new accept loop.
+                _isStopping = false;
+                _shouldReconnect = true;
                 _listener = new TcpListener(IPAddress.Any, _port);
                 
                 // ReuseAddress lets the port be bound again right after a stop, while old
@@ -64,6 +67,9 @@ public sealed class TcpServerTransport : TcpAudioTransportBase
             }
             catch (SocketException ex)
             {
+                // The listener that failed to start is closed and dropped.
+                _listener?.Stop();
+                _listener = null;
                 throw new Exception($"Failed to start server on port {_port}: {ex.Message}", ex);
             }
         }

@@ -93,6 +93,38 @@ public class TcpTransportTests
     }
 
     [Fact]
+    public async Task ServerStoppedAndStartedAgainAcceptsAClient()
+    {
+        int port = FreePort();
+        using var server = new TcpServerTransport(port);
+        await server.StartAsync(CancellationToken.None);
+        await server.StopAsync();
+        await server.StartAsync(CancellationToken.None);
+
+        using var client = await ConnectClient(port, server);
+    }
+
+    [Fact]
+    public async Task ClientStartedAgainAfterThePeerClosedReleasesTheOldConnection()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        using var client = new TcpClientTransport("127.0.0.1", port);
+        await client.StartAsync(CancellationToken.None);
+        using var first = await listener.AcceptTcpClientAsync();
+        first.Client.Shutdown(SocketShutdown.Send);
+        WaitFor(() => client.State == ConnectionState.Disconnected);
+
+        await client.StartAsync(CancellationToken.None);
+        using var second = await listener.AcceptTcpClientAsync();
+        listener.Stop();
+
+        // The old connection is closed, so its far end reads the end of the stream.
+        Assert.Equal(0, await first.Client.ReceiveAsync(new byte[1]).WaitAsync(TimeSpan.FromSeconds(2)));
+    }
+
+    [Fact]
     public async Task ClientFailsWithTimeoutWhenServerDoesNotAnswer()
     {
         // A listener whose backlog is already full leaves the next connect unanswered.
