@@ -155,13 +155,18 @@ public sealed class WasapiAudioCapture : IAudioCapture
 
             try { capture.StopRecording(); }
             catch { }
-
-            try { capture.Dispose(); }
-            catch { }
         }
 
-        try { device?.Dispose(); }
-        catch { }
+        // Dispose waits for the capture thread, which may itself be waiting for _lock in a
+        // callback, so the capture and its device are released on the thread pool, not here.
+        Task.Run(() =>
+        {
+            try { capture?.Dispose(); }
+            catch { }
+
+            try { device?.Dispose(); }
+            catch { }
+        });
     }
 
     private void OnDataAvailable(object? sender, WaveInEventArgs e)

@@ -66,6 +66,7 @@ public sealed class WasapiAudioPlayback : IAudioPlayback
     {
         using var enumerator = new MMDeviceEnumerator();
         var device = enumerator.GetDevice(_deviceId);
+        WasapiOut? output = null;
         try
         {
             var deviceChannels = device.AudioClient.MixFormat.Channels;
@@ -81,7 +82,7 @@ public sealed class WasapiAudioPlayback : IAudioPlayback
                 BufferLength = _sampleRate * deviceChannels * sizeof(float) / 2
             };
 
-            var output = new WasapiOut(
+            output = new WasapiOut(
                 device,
                 AudioClientShareMode.Shared,
                 useEventSync: true,
@@ -97,8 +98,9 @@ public sealed class WasapiAudioPlayback : IAudioPlayback
         }
         catch
         {
-            // The device is disposed only when setup fails; on success ownership passes to _device
-            // and DestroyPlaybackLocked releases it.
+            // The output and the device are disposed only when setup fails; on success ownership
+            // passes to _output and _device, and DestroyPlaybackLocked releases them.
+            try { output?.Dispose(); } catch { }
             try { device.Dispose(); } catch { }
             throw;
         }
