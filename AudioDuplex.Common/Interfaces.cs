@@ -143,7 +143,7 @@ public sealed class ConnectionMetrics
     private DateTime? _lastDataReceivedTime;
     private DateTime? _lastDataSentTime;
 
-    private long _totalLatencyTicks;
+    private long _totalLatencyMs;
     private readonly object _latencyLock = new();
     private readonly Queue<long> _latencySamples = new(100);
 
@@ -461,15 +461,14 @@ public sealed class ConnectionMetrics
         lock (_latencyLock)
         {
             _latencySamples.Enqueue(latencyMs);
-            // Running sum of sample values kept in step with the queue contents; despite the field
-            // name it holds the values passed in, in milliseconds.
-            _totalLatencyTicks += latencyMs;
+            // Running sum of sample values, in milliseconds, kept in step with the queue contents.
+            _totalLatencyMs += latencyMs;
 
             // Keep rolling window of samples
             if (_latencySamples.Count > 100)
             {
                 var removed = _latencySamples.Dequeue();
-                _totalLatencyTicks -= removed;
+                _totalLatencyMs -= removed;
             }
         }
     }
@@ -488,7 +487,7 @@ public sealed class ConnectionMetrics
 
                 // Integer division truncates to whole milliseconds. Example: samples 10, 11 and 11
                 // give 32 / 3 = 10 ms.
-                return TimeSpan.FromMilliseconds(_totalLatencyTicks / _latencySamples.Count);
+                return TimeSpan.FromMilliseconds(_totalLatencyMs / _latencySamples.Count);
             }
         }
     }
@@ -698,7 +697,7 @@ public sealed class ConnectionMetrics
         lock (_latencyLock)
         {
             _latencySamples.Clear();
-            _totalLatencyTicks = 0;
+            _totalLatencyMs = 0;
         }
 
         lock (_errorWindowLock)
