@@ -41,7 +41,7 @@ public abstract class TcpAudioTransportBase : IAudioTransport
     private int _consecutiveOversizedFrames = 0;
     private const int MaxConsecutiveOversizedFrames = 5;
 
-    // Phase 1: Metrics and telemetry
+    // Metrics and telemetry
     private ConnectionMetrics? _metrics;
 
     /// <summary>
@@ -72,7 +72,7 @@ public abstract class TcpAudioTransportBase : IAudioTransport
         {
             bool isChanging = false;
             ConnectionState newValue = value;
-            // Phase 1: Reset metrics on new connection
+            // Reset metrics on new connection
             var newMetrics = value == ConnectionState.Connected ? new ConnectionMetrics() : null;
 
             lock (_stateLock)
@@ -101,7 +101,7 @@ public abstract class TcpAudioTransportBase : IAudioTransport
                     _lastStateChangeUtc = DateTime.UtcNow;
                     isChanging = true;
 
-                    // Phase 2 & 3: Create metrics instances atomically with state change (inside lock)
+                    // Create metrics instances atomically with state change (inside lock)
                     if (value == ConnectionState.Connected)
                     {
                         // Metrics are swapped in the same lock as the state, so GetMetrics never
@@ -276,7 +276,7 @@ public abstract class TcpAudioTransportBase : IAudioTransport
             await stream.WriteAsync(framed, 0, framed.Length, ct).ConfigureAwait(false);
             await stream.FlushAsync(ct).ConfigureAwait(false);
             
-            // Phase 1: Record bytes sent
+            // Record bytes sent
             _metrics?.RecordBytesSent(framed.Length);
             _metrics?.RecordFrameSent();
         }
@@ -344,7 +344,7 @@ public abstract class TcpAudioTransportBase : IAudioTransport
                     return;
                 }
 
-                // Phase 4: Record bytes received
+                // Record bytes received
                 _metrics?.RecordBytesReceived(bytesRead);
 
                 // Accumulate received data into accumulation buffer
@@ -443,7 +443,7 @@ public abstract class TcpAudioTransportBase : IAudioTransport
                         var payload = new byte[message.Length - 1];
                         Buffer.BlockCopy(message, 1, payload, 0, payload.Length);
 
-                        // Phase 1: Record frame received
+                        // Record frame received
                         _metrics?.RecordFrameReceived();
 
                         // Invoke DataReceived event with error isolation
@@ -459,7 +459,7 @@ public abstract class TcpAudioTransportBase : IAudioTransport
                             catch (Exception handlerEx)
                             {
                                 // Handler raised an exception - isolate and report it
-                                // Phase 1: Record handler error
+                                // Record handler error
                                 _metrics?.RecordReceiveError();
                                 try { ErrorOccurred?.Invoke(new Exception("Error in DataReceived handler", handlerEx)); } catch { /* Logging failure */ }
                             }
@@ -468,7 +468,7 @@ public abstract class TcpAudioTransportBase : IAudioTransport
                     catch (Exception ex)
                     {
                         // Malformed frame processing - report but don't disconnect
-                        // Phase 1: Record processing error
+                        // Record processing error
                         _metrics?.RecordReceiveError();
                         try { ErrorOccurred?.Invoke(new Exception("Error processing received data", ex)); } catch { /* Logging failure */ }
                     }
