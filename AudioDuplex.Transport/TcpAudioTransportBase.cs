@@ -71,7 +71,6 @@ public abstract class TcpAudioTransportBase : IAudioTransport
         private set
         {
             bool isChanging = false;
-            ConnectionState newValue = value;
             // Reset metrics on new connection
             var newMetrics = value == ConnectionState.Connected ? new ConnectionMetrics() : null;
 
@@ -126,7 +125,7 @@ public abstract class TcpAudioTransportBase : IAudioTransport
                 {
                     try
                     {
-                        evt(newValue);
+                        evt(value);
                     }
                     catch (Exception ex)
                     {
@@ -617,8 +616,7 @@ public abstract class TcpAudioTransportBase : IAudioTransport
         State = ConnectionState.Disconnected;
         try 
         { 
-            var error = new Exception("Connection lost: " + reason);
-            ErrorOccurred?.Invoke(error);
+            ErrorOccurred?.Invoke(new Exception("Connection lost: " + reason));
         } 
         catch { /* Ignore handler errors */ }
     }

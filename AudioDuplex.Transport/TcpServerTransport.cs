@@ -168,9 +168,6 @@ public sealed class TcpServerTransport : TcpAudioTransportBase
         {
             return;
         }
-        finally
-        {
-        }
     }
     
     private void OnConnectionStateChanged(ConnectionState state)
