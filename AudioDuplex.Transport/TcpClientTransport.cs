@@ -155,7 +155,7 @@ public sealed class TcpClientTransport : TcpAudioTransportBase
                 }
                 catch (Exception)
                 {
-                    // Исключения в фоне не прерывают реконнект; пробуем снова после задержки.
+                    // A failure in the background does not end the reconnect; it is retried after the delay.
                 }
             }
         }
@@ -176,8 +176,8 @@ public sealed class TcpClientTransport : TcpAudioTransportBase
         try { _reconnectCts?.Cancel(); } catch { }
         await base.StopAsync().ConfigureAwait(false);
 
-        // Дождаться завершения цикла реконнекта (Cancel рвёт и его паузу),
-        // чтобы после StopAsync не осталось фоновых подключений.
+        // Wait for the reconnect loop to end (Cancel also cuts its delay short),
+        // so that no background connect is left after StopAsync.
         var rt = _reconnectTask;
         if (rt != null && !rt.IsCompleted)
         {
@@ -220,8 +220,8 @@ public sealed class TcpClientTransport : TcpAudioTransportBase
             {
             }
 
-            // _reconnectGate диспозим только когда цикл точно завершился,
-            // иначе ожидающий Release() цикл словит ObjectDisposedException.
+            // _reconnectGate is disposed only once the loop has surely ended,
+            // else the loop's pending Release() would throw ObjectDisposedException.
             if (_reconnectTask == null || _reconnectTask.IsCompleted)
                 _reconnectGate.Dispose();
         }

@@ -215,8 +215,8 @@ public sealed class TcpServerTransport : TcpAudioTransportBase
         // cancellation rather than reporting the closed socket as an error.
         try { _acceptCts?.Cancel(); } catch { }
 
-        // Listener трогаем под тем же локом, что и Accept-подготовку в
-        // ConnectAsync, чтобы закрытие не гонялось с Start().
+        // The listener is touched under the same lock as the accept setup in
+        // ConnectAsync, so that closing it does not race with Start().
         lock (_listenerLock)
         {
             if (_listener != null)
